@@ -99,21 +99,25 @@ public class ConfigBehaviour : MonoBehaviour
         if (_canvas == null) BuildCanvas();
         if (_builtVersion != POGConfig.RegistryVersion || _scaleChanged) BuildPanel();
 
+        // A press is handled once: the one that opens the panel does not also reach it.
+        if (!POGConfig.PanelOpen)
+        {
+            if (Input.GetMouseButtonDown(0) && HitTest(_modsButton, Input.mousePosition)) Open();
+        }
+        else UpdatePanel();
+
+        // Last, so the button follows an open or close of this same frame.
         var menu = Menu;
         var showButton = menu != null && menu.currentState == menu.pauseMenu && !POGConfig.PanelOpen;
         // Read again on each showing, which is how the label follows the language when the
         // language event could not be attached.
         if (showButton && !_modsButton.gameObject.activeSelf) _modsText.text = ModsLabel.Current;
         _modsButton.gameObject.SetActive(showButton);
+    }
 
-        if (!POGConfig.PanelOpen)
-        {
-            if (Input.GetMouseButtonDown(0) && HitTest(_modsButton, Input.mousePosition)) Open();
-            return;
-        }
-
-        // The popup, once open, takes all input; a press is handled once, so the click that opens
-        // it does not also reach it.
+    private void UpdatePanel()
+    {
+        // The popup, once open, takes all input.
         if (Popup.IsOpen) Popup.Tick();
         else
         {
