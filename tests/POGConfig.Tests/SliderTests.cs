@@ -74,14 +74,17 @@ public class SliderTests
         OpenPanel();
 
         Click("1");
+        Run("Escape");
+        Assert.False(SliderEntry.AnyInputActive);
+        Assert.True(POGConfig.PanelOpen);
+
+        Click("1");
         Click("G");
         Run("H");
         Assert.Equal(KeyCode.G, key);
         Assert.True(SliderEntry.AnyInputActive);
-
-        Run("Escape");
-        Assert.False(SliderEntry.AnyInputActive);
+        Run("Escape", "");
         Assert.True(POGConfig.PanelOpen);
-        Assert.True(Shows("1"));
+        Assert.True(Shows("1") && Shows("G"));
     }
 }
