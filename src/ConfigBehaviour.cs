@@ -60,7 +60,7 @@ public class ConfigBehaviour : MonoBehaviour
     /// <summary>The pause toggle while the panel is open.</summary>
     internal static void RequestClose()
     {
-        if (!EscBlocked) _instance?.Close();
+        if (!EscBlocked && _instance != null) _instance.Close();
     }
 
     internal static void OnGameCancel() => RequestClose();

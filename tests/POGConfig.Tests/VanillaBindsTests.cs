@@ -82,5 +82,9 @@ public class VanillaBindsTests
         Assert.Equal("E", Boxes("Interact")[0].Text);
         Assert.Equal("A", Boxes("Move Left")[0].Text);
         Assert.False(System.IO.File.ReadAllText("UserData/ControllerMaps.txt").Contains(" 107"));
+
+        ClickBox("Jump", 0);
+        Click("CLOSE");
+        Assert.False(ConfigBehaviour.VanillaListening);
     }
 }
