@@ -269,7 +269,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float k) => new(a.x / k, a.y / k);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
