@@ -12,7 +12,7 @@ namespace ValneTra.Config;
 // The searchable catalog opened by ChoiceRow: title, a search line, multi-select
 // filter chips, a virtualized list, and a footer count.
 //
-// The list is virtualized: a small fixed pool of rows, sized from the box height, is
+// The list is virtualized: a small fixed pool of rows, sized from the list height, is
 // laid out at content_y = index * rowHeight - scroll and re-pointed at whichever
 // entries are in view. Scroll is kept locally rather than through a ScrollRect.
 //
@@ -321,11 +321,13 @@ internal sealed class ChoicePopup
     /// </summary>
     float MaxOffset => Mathf.Max(0f, _shown.Count * _rowH - ViewportH);
 
-    // Pool sized from the box height; rebuilt on every Open since the row height may change.
+    // Pool sized from the viewport height; rebuilt on every Open since the row height and the
+    // viewport's top inset may change.
     void BuildPool()
     {
-        // Example: a 500px box with 32px rows needs ceil(340 / 32) + 2 = 13 rows.
-        int need = Mathf.CeilToInt(Mathf.Max(_rowH, _boxH - 160f) / _rowH) + 2;   // visible + 1 buffer each side
+        // Example: a 500px box without search or chips has a 426px viewport; 32px rows need
+        // ceil(426 / 32) + 2 = 16 rows.
+        int need = Mathf.CeilToInt(Mathf.Max(_rowH, ViewportH) / _rowH) + 2;   // visible + 1 buffer each side
         foreach (var old in _pool) UnityEngine.Object.Destroy(old.Rt.gameObject);
         _pool.Clear();
         for (int i = 0; i < need; i++)

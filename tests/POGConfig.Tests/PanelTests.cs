@@ -87,6 +87,22 @@ public class PanelTests
         Assert.True(Shows("Weapon 9") && !Shows("Weapon 6"));
     }
 
+    [Fact]
+    public void EndShowsTheLastOptionOfALongListWithoutSearch()
+    {
+        var pick = "Option 1";
+        Start();
+        Register(new ChoiceRow("Long", () => pick, v => pick = v,
+            Enumerable.Range(1, 40).Select(i => "Option " + i).ToArray()).Searchable(false));
+        OpenPanel();
+
+        Click("Option 1");
+        Run("End");
+        Assert.True(Shows("Option 40"));
+        Run("Return");
+        Assert.Equal("Option 40", pick);
+    }
+
     [Theory]
     [InlineData(false, false)]
     [InlineData(true, false)]
