@@ -151,7 +151,7 @@ internal sealed class ChoicePopup
         bool hasChips = _chips.Count > 0;
         // Top inset of the list: 42px without search, 80px with it, plus 34px when chips exist.
         // Searchable with chips gives 114px.
-        float topRow = (searchable ? 42f + 38f : 42f) + (hasChips ? 34f : 0f);
+        float topInset = (searchable ? 42f + 38f : 42f) + (hasChips ? 34f : 0f);
         _search.transform.parent.gameObject.SetActive(searchable);
         _chipsRt.gameObject.SetActive(hasChips);
         UI.PlaceFromTop(_chipsRt, searchable ? 80f : 42f, 26f, Pad, Pad);
@@ -159,7 +159,7 @@ internal sealed class ChoicePopup
         _viewportRt.anchorMin = Vector2.zero;
         _viewportRt.anchorMax = Vector2.one;
         _viewportRt.offsetMin = new Vector2(Pad, 32f);
-        _viewportRt.offsetMax = new Vector2(-Pad, -topRow);
+        _viewportRt.offsetMax = new Vector2(-Pad, -topInset);
 
         // Must be set before BuildPool, which sizes and lays out rows from it.
         _rowH = _all.Any(o => !string.IsNullOrEmpty(o.Description)) ? 46f : 32f;

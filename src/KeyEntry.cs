@@ -121,10 +121,10 @@ public class KeyEntry : ConfigEntry
             slotPrefs[i] = pref;
         }
         // The old setter is captured first so the wrapper calls it and not itself.
-        var sets = _set;
+        var origSet = _set;
         _set = (slot, v) =>
         {
-            sets(slot, v);
+            origSet(slot, v);
             if (slot >= 0 && slot < slotPrefs.Length) { slotPrefs[slot].Value = v.ToString(); Prefs.MarkDirty(); }
         };
     }
@@ -155,24 +155,24 @@ public class KeyEntry : ConfigEntry
             var slotIndex = MaxSlots - _slotCount + i;
             var x0 = 0.40f + slotIndex * (boxW + boxGap);
             var x1 = x0 + boxW;
-            var slot2 = UI.Make("Slot" + i, row.transform);
-            var r = UI.Rt(slot2);
+            var box = UI.Make("Slot" + i, row.transform);
+            var r = UI.Rt(box);
             r.anchorMin = new Vector2(x0, 0.14f); r.anchorMax = new Vector2(x1, 0.86f);
             r.offsetMin = r.offsetMax = Vector2.zero;
-            _slotBgs[i] = UI.AddImage(slot2, NormalBg, raycast: true);
+            _slotBgs[i] = UI.AddImage(box, NormalBg, raycast: true);
 
-            var bind = UI.Rt(UI.Make("Bind", slot2.transform));
+            var bind = UI.Rt(UI.Make("Bind", box.transform));
             UI.Stretch(bind, 0, 14, 0, 0); _bindRects[i] = bind;
             Clicks.Register(bind, () => StartListening(slot));
 
-            var txtGo = UI.Make("Text", slot2.transform);
+            var txtGo = UI.Make("Text", box.transform);
             UI.Stretch(UI.Rt(txtGo), 4f, 16f, 0, 0);
             var txt = UI.AddText(txtGo, KeyDisplayName(_get(i)), font, 12, new Color(1f, 0.82f, 0.3f), TextAlignmentOptions.MidlineLeft);
             txt.enableWordWrapping = false; txt.overflowMode = TextOverflowModes.Ellipsis;
             _slotTexts[i] = txt;
             _lastShown[i] = _get(i);
 
-            var clr = UI.Make("Clear", slot2.transform);
+            var clr = UI.Make("Clear", box.transform);
             var cr = UI.Rt(clr); cr.anchorMax = new Vector2(1, 1); cr.anchorMin = new Vector2(1, 1); cr.pivot = new Vector2(1, 1);
             cr.sizeDelta = new Vector2(14, 16); cr.anchoredPosition = Vector2.zero;
             UI.AddText(clr, "x", font, 11, new Color(0.85f, 0.5f, 0.5f), TextAlignmentOptions.Center);
