@@ -194,7 +194,7 @@ public class ChoiceRow : ConfigEntry
         {
             labelRt.anchorMin = new Vector2(0, 1); labelRt.anchorMax = new Vector2(0.46f, 1);
             labelRt.pivot = new Vector2(0, 1);
-            labelRt.offsetMin = new Vector2(0, -36); labelRt.offsetMax = Vector2.zero;
+            labelRt.offsetMin = new Vector2(0, -TopLine); labelRt.offsetMax = Vector2.zero;
         }
         else
         {
@@ -212,7 +212,7 @@ public class ChoiceRow : ConfigEntry
             rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
             // The description fills everything below the 36px top line that holds the label and
             // button.
-            rt.offsetMin = new Vector2(0, 2); rt.offsetMax = new Vector2(-4, -36);
+            rt.offsetMin = new Vector2(0, 2); rt.offsetMax = new Vector2(-4, -TopLine);
             _descTmp = UI.AddText(descGo, _description, font, (int)Theme.Defaults["font-size-small"],
                 new Color(0.60f, 0.60f, 0.64f), TextAlignmentOptions.TopLeft);
             _descTmp.enableWordWrapping = true; _descTmp.overflowMode = TextOverflowModes.Overflow;

@@ -50,7 +50,7 @@ namespace ValneTra.Config
             var label = UI.Make("Label", row.transform);
             UI.Rt(label).anchorMin = Vector2.zero; UI.Rt(label).anchorMax = new Vector2(0.6f, 1);
             UI.Rt(label).offsetMin = UI.Rt(label).offsetMax = Vector2.zero;
-            var lt = UI.AddText(label, Label, font, 14, new Color(0.88f, 0.88f, 0.88f),
+            var lt = UI.AddText(label, Label, font, (int)Theme.Defaults["font-size-label"], new Color(0.88f, 0.88f, 0.88f),
                 Il2CppTMPro.TextAlignmentOptions.MidlineLeft);
             lt.enableWordWrapping = false;
             // Long labels are cut with an ellipsis so they stay within the left 60% of the row.
@@ -137,7 +137,7 @@ namespace ValneTra.Config
             var label = UI.Make("Label", row.transform);
             UI.Rt(label).anchorMin = Vector2.zero; UI.Rt(label).anchorMax = new Vector2(0.78f, 1);
             UI.Rt(label).offsetMin = UI.Rt(label).offsetMax = Vector2.zero;
-            UI.AddText(label, Label, font, 14, new Color(0.88f, 0.88f, 0.88f),
+            UI.AddText(label, Label, font, (int)Theme.Defaults["font-size-label"], new Color(0.88f, 0.88f, 0.88f),
                 Il2CppTMPro.TextAlignmentOptions.MidlineLeft);
 
             var toggleGo = UI.Make("Toggle", row.transform);

@@ -138,7 +138,7 @@ public class KeyEntry : ConfigEntry
         var lab = UI.Make("Label", row.transform);
         UI.Rt(lab).anchorMin = Vector2.zero; UI.Rt(lab).anchorMax = new Vector2(0.40f, 1f); UI.Rt(lab).offsetMin = UI.Rt(lab).offsetMax = Vector2.zero;
         // a normal label like the other rows: light grey, left-anchored, no wrap
-        var tm = UI.AddText(lab, Label, font, 14, new Color(0.88f, 0.88f, 0.88f), TextAlignmentOptions.MidlineLeft);
+        var tm = UI.AddText(lab, Label, font, (int)Theme.Defaults["font-size-label"], new Color(0.88f, 0.88f, 0.88f), TextAlignmentOptions.MidlineLeft);
         tm.enableWordWrapping = false; tm.overflowMode = TextOverflowModes.Ellipsis;
 
         const float boxGap = 0.012f;                 // gap between keybind boxes

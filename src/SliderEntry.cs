@@ -73,7 +73,7 @@ public class SliderEntry : ConfigEntry
         var label = UI.Make("Label", row.transform);
         UI.Rt(label).anchorMin = Vector2.zero; UI.Rt(label).anchorMax = new Vector2(0.40f, 1f);
         UI.Rt(label).offsetMin = UI.Rt(label).offsetMax = Vector2.zero;
-        var lt = UI.AddText(label, Label, font, 14, new Color(0.88f, 0.88f, 0.88f), TextAlignmentOptions.MidlineLeft);
+        var lt = UI.AddText(label, Label, font, (int)Theme.Defaults["font-size-label"], new Color(0.88f, 0.88f, 0.88f), TextAlignmentOptions.MidlineLeft);
         lt.enableWordWrapping = false; lt.overflowMode = TextOverflowModes.Ellipsis;
 
         // The track takes the whole row height, so a press need not hit the thin bar itself.
@@ -102,7 +102,7 @@ public class SliderEntry : ConfigEntry
         var vr = UI.Rt(value);
         vr.anchorMin = new Vector2(0.82f, 0f); vr.anchorMax = Vector2.one;
         vr.offsetMin = vr.offsetMax = Vector2.zero;
-        _valueTmp = UI.AddText(value, "", font, 13, new Color(1f, 0.82f, 0.3f), TextAlignmentOptions.MidlineRight);
+        _valueTmp = UI.AddText(value, "", font, (int)Theme.Defaults["font-size-value"], new Color(1f, 0.82f, 0.3f), TextAlignmentOptions.MidlineRight);
         _valueTmp.enableWordWrapping = false;
         Clicks.Register(vr, StartTyping);
 
